@@ -2,7 +2,9 @@ using Microsoft.Maui.Controls.Shapes;
 using Photoport.Engine;
 using Photoport.Pages;
 using Photoport.Services;
+using Photoport.Views;
 using Photoport.WinUI;
+using Path = System.IO.Path;
 
 namespace Photoport;
 

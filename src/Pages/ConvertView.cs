@@ -3,6 +3,8 @@ using Microsoft.Maui.Controls.Shapes;
 using System.Linq;
 using Photoport.Engine;
 using Photoport.Services;
+using Path = System.IO.Path;
+using ResizeMode = Photoport.Engine.ResizeMode;
 
 namespace Photoport.Pages;
 
@@ -52,7 +54,7 @@ public sealed class ConvertView : ContentView
             var f = await PlatformBridge.Current.PickFolderAsync();
             if (!string.IsNullOrEmpty(f)) await AddPathsAsync([f]);
         };
-        _clearAll = Ui.Icon("Convert_Clear", "\uE894", L.T("CLEAR_LIST"), height: 38, hPad: 15);
+        _clearAll = Ui.Icon("Convert_Clear", "\uE894", L.T("CLEAR_LIST"), size: 38, glyphSize: 15);
         _clearAll.Clicked += (_, _) =>
         {
             if (_running || _queue.Count == 0) return;
@@ -263,7 +265,7 @@ public sealed class ConvertView : ContentView
         spinner.SetDynamicResource(ActivityIndicator.ColorProperty, "AccentColor");
         spinner.SetBinding(IsVisibleProperty, "IsWorking");
 
-        var remove = Ui.Icon("Queue_Remove", "\uE711", L.T("REMOVE"), height: 30, hPad: 11, primary: false);
+        var remove = Ui.Icon("Queue_Remove", "\uE711", L.T("REMOVE"), size: 30, glyphSize: 11, filled: false);
         remove.SetBinding(IsVisibleProperty, "CanRemove");
         remove.Clicked += (s, _) =>
         {

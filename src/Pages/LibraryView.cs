@@ -137,7 +137,7 @@ namespace Photoport.Pages
                 var paths = _items.Where(i => i.IsSelected).Select(i => i.File.Path).ToList();
                 if (paths.Count == 0) return;
                 SetSelectMode(false);
-                _host.AddToQueue(paths, openQueue: true);
+                _host.AddToQueue(paths, navigate: true);
             };
             var selectAll = Ui.Subtle("Lib_SelectAll", L.T("SELECT_ALL"), null, 36);
             selectAll.Clicked += (_, _) =>
@@ -281,7 +281,7 @@ namespace Photoport.Pages
             var openItem = new MenuFlyoutItem { Text = L.T("OPEN") };
             openItem.Clicked += (_, _) => { if (hit.BindingContext is PhotoItem item) Open(item); };
             var convertItem = new MenuFlyoutItem { Text = L.T("CONVERT") };
-            convertItem.Clicked += (_, _) => { if (hit.BindingContext is PhotoItem item) _host.AddToQueue(new[] { item.File.Path }, openQueue: true); };
+            convertItem.Clicked += (_, _) => { if (hit.BindingContext is PhotoItem item) _host.AddToQueue(new[] { item.File.Path }, navigate: true); };
             var locateItem = new MenuFlyoutItem { Text = L.T("SHOW_IN_FOLDER") };
             locateItem.Clicked += (_, _) => { if (hit.BindingContext is PhotoItem item) PlatformBridge.Current.ShowInExplorer(item.File.Path); };
             menu.Add(openItem); menu.Add(convertItem); menu.Add(locateItem);

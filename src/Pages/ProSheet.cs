@@ -35,7 +35,7 @@ public sealed class ProSheet : OverlayBase
         };
         icon.SetDynamicResource(BackgroundColorProperty, "AccentColor");
 
-        var title = Ui.Text(L.T("PRO_TITLE"), 23, Theme.Text, bold: true);
+        var title = Ui.Text(L.T("PRO_TITLE"), 23, Theme.Text, FontAttributes.Bold);
         title.AutomationId = "Pro_Title";
         _reason = Ui.Text("", 15, Theme.Accent);
         _reason.AutomationId = "Pro_Reason";

@@ -51,7 +51,7 @@ public sealed class PromptView : OverlayBase
     {
         s.Spacing = 14;
         s.Padding = new Thickness(26, 24);
-        _title = Ui.Text("", 16, Theme.Text, bold: true);
+        _title = Ui.Text("", 16, Theme.Text, FontAttributes.Bold);
         _entry = new Entry { AutomationId = "Prompt_Entry", FontSize = 15, TextColor = Theme.Text, BackgroundColor = Theme.Surface2 };
         var ok = Ui.Primary("Prompt_Ok", L.T("OK"), height: 38);
         ok.Clicked += (_, _) => Submit();

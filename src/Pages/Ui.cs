@@ -292,13 +292,13 @@ public static class Ui
     }
 
     /// <summary>Wrapping grid of <see cref="Chip"/>s over <paramref name="labels"/>,
-    /// calling <paramref name="onPick"/> with the picked index. Returns the wrap
+    /// calling <paramref name="onChange"/> with the picked index. Returns the wrap
     /// container (for insertion into pages) and a setter that re-marks the
-    /// selection. When <paramref name="locked"/>(index) is true, that chip gets a
+    /// selection. When <paramref name="isPro"/>(index) is true, that chip gets a
     /// corner Pro badge (<see cref="WithPro"/>) - marked, never hidden.</summary>
     public static (FlexLayout wrap, Action<int> setSelected) ChipGroup(
         string idPrefix, IReadOnlyList<string> labels, int selected,
-        Action<int> onPick, Func<int, bool> locked = null)
+        Action<int> onChange, Func<int, bool> isPro = null)
     {
         var wrap = new FlexLayout { Wrap = FlexWrap.Wrap, Direction = FlexDirection.Row, AlignItems = FlexAlignItems.Start };
         var buttons = new List<Button>();
@@ -308,15 +308,15 @@ public static class Ui
             // one.
             int idx = i;
             var b = Chip($"{idPrefix}_{i}", labels[i], i == selected);
-            b.Clicked += (_, _) => onPick(idx);
+            b.Clicked += (_, _) => onChange(idx);
             buttons.Add(b);
             // Margins go on the holder, not the button, so locked and unlocked chips space the
             // same way inside the wrap.
-            var holder = WithPro(b, locked != null && locked(i));
+            var holder = WithPro(b, isPro != null && isPro(i));
             holder.Margin = new Thickness(0, 0, 8, 8);
             wrap.Add(holder);
         }
-        // The setter only restyles; it doesn't call onPick. An index outside the range deselects
+        // The setter only restyles; it doesn't call onChange. An index outside the range deselects
         // every chip, which is a way to clear the selection.
         return (wrap, s =>
         {

@@ -1,0 +1,40 @@
+using Photoport.Headless;
+
+// The app tests share one program and the idle wait reads the process's CPU use, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Photoport.Tests;
+
+/// <summary>
+/// The program, started once for the test run through the headless host as the README's start runs
+/// it, on a data folder of its own. Pickers and action sheets take their answers from
+/// <see cref="Answers"/>; what the bridge prints lands in <see cref="Said"/>.
+/// </summary>
+public sealed class AppFixture : IDisposable
+{
+    public string Root { get; } = Directory.CreateTempSubdirectory("photoport-test-").FullName;
+    public Queue<string> Answers { get; } = new();
+    public List<string> Said { get; } = new();
+    public HeadlessHost Host { get; }
+    public Commands Commands { get; }
+
+    public AppFixture()
+    {
+        Host = HeadlessHost.Start(Path.Combine(Root, "home"), ask: _ => Answers.Count > 0 ? Answers.Dequeue() : "");
+        Host.Bridge.Say = s => { lock (Said) Said.Add(s); };
+        Commands = new Commands(Host);
+    }
+
+    public string Run(string command) => Commands.Run(command);
+
+    /// <summary>A new empty folder under the test root.</summary>
+    public string Folder(string name) => Directory.CreateDirectory(Path.Combine(Root, name)).FullName;
+
+    public void Dispose()
+    {
+        try { Directory.Delete(Root, true); } catch { }
+    }
+}
+
+[CollectionDefinition("app")]
+public sealed class AppCollection : ICollectionFixture<AppFixture>;
