@@ -1,3 +1,4 @@
+// Stand-in for the licence server, which cannot be had here: it refuses every key.
 using Photoport.Services;
 
 namespace Photoport.Headless;

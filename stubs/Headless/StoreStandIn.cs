@@ -1,3 +1,4 @@
+// Stand-in for the Microsoft Store, which cannot be had here: it answers unpaid.
 using Photoport.Services;
 
 namespace Photoport.Headless;

@@ -1,5 +1,6 @@
 using ImageMagick;
 using Photoport.Engine;
+using ResizeMode = Photoport.Engine.ResizeMode;
 
 namespace Photoport.Tests;
 

@@ -6,23 +6,13 @@ using Photoport.Services;
 
 namespace Photoport.Tests;
 
-// One started program for the Services tests: they share its static settings, store and watcher,
-// so they run one after another.
-public sealed class ServicesHost
-{
-    public HeadlessHost Host { get; } = HeadlessHost.Start(
-        Path.Combine(Path.GetTempPath(), "photoport-services-" + Guid.NewGuid().ToString("N")), ask: _ => null);
-}
-
-[CollectionDefinition("Services")]
-public sealed class ServicesCollection : ICollectionFixture<ServicesHost> { }
-
-[Collection("Services")]
+// The Services tests share the started program's static settings, store and watcher.
+[Collection("app")]
 public sealed class ServicesTests : IDisposable
 {
     readonly HeadlessHost _host;
 
-    public ServicesTests(ServicesHost fixture)
+    public ServicesTests(AppFixture fixture)
     {
         _host = fixture.Host;
         ProManager.Store = _host.Store;
