@@ -597,10 +597,9 @@ public sealed class ConvertView : ContentView
     private void BuildOptions()
     {
         var pro = ProManager.IsPro;
-        // Every rebuild first normalizes the options. Without Pro, any Pro-only settings are then
-        // reduced to the free set.
+        // Every rebuild first normalizes the options. Pro-only settings stay as chosen (Pro is
+        // read after the views are built); without Pro, StartAsync offers the free settings.
         _o = _o.Normalized();
-        if (!pro && _o.ProFeature() != null) _o = _o.FreeOnly(); // pro sonradan bitmiş olabilir
 
         // The whole panel is rebuilt on each call, and handlers on the old controls go with them.
         _optionsStack.Children.Clear();

@@ -195,6 +195,8 @@ public sealed class ViewerView : ContentView
         _pos.Text = L.F("VIEWER_POS", index + 1, _files.Count);
         _prev.IsEnabled = index > 0;
         _next.IsEnabled = index < _files.Count - 1;
+        // A decode of the photo before, still running, leaves the spinner to this one.
+        _busy.IsVisible = _busy.IsRunning = false;
         _error.IsVisible = false;
         _image.Source = null;
         Fit(false);

@@ -14,5 +14,5 @@ public sealed class StoreStandIn : IStoreService
     public Task<bool> IsProOwnedAsync() => Task.FromResult(Owned);
 
     public Task<(bool ok, string message)> PurchaseAsync(string storeId) =>
-        Task.FromResult((false, $"The Store is not available here ({storeId})."));
+        Task.FromResult((false, "The Store is not available on this machine."));
 }

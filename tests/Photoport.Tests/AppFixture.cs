@@ -17,12 +17,15 @@ public sealed class AppFixture : IDisposable
     public List<string> Said { get; } = new();
     public HeadlessHost Host { get; }
     public Commands Commands { get; }
+    /// <summary>What the window showed right after the start.</summary>
+    public string StartScreen { get; }
 
     public AppFixture()
     {
         Host = HeadlessHost.Start(Path.Combine(Root, "home"), ask: _ => Answers.Count > 0 ? Answers.Dequeue() : "");
         Host.Bridge.Say = s => { lock (Said) Said.Add(s); };
         Commands = new Commands(Host);
+        StartScreen = Run("screen");
     }
 
     public string Run(string command) => Commands.Run(command);

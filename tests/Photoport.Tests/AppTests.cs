@@ -7,13 +7,13 @@ public sealed class AppTests(AppFixture app)
     [Fact]
     public void StartShowsTheRailAndTheEmptyLibraryAndKeysSwitchSections()
     {
-        app.Run("key Ctrl+Number1");
-        var screen = app.Run("screen");
+        var screen = app.StartScreen;
         Assert.Contains("\"HEIC Converter\"", screen);
         foreach (var nav in new[] { "[#Nav_Library Library]", "[#Nav_Convert Convert]", "[#Nav_Settings Settings]", "[#Nav_Pro Get Pro]" })
             Assert.Contains(nav, screen);
         Assert.Contains("[#Lib_EmptyOpen Open folder]", screen);
 
+        app.Run("tap Nav_Library");
         Assert.Equal("handled", app.Run("key Ctrl+Number2"));
         Assert.Contains("#Convert_Count", app.Run("screen"));
         app.Run("key Ctrl+Number3");

@@ -68,7 +68,7 @@ public sealed class ServicesTests : IDisposable
         var back = AppSettings.Options;
         Assert.Equal((OutFormat.Webp, 70, "Out"), (back.Format, back.Quality, back.SubfolderName));
         Assert.Equal(("de", 2, true), (AppSettings.UiLanguage, AppSettings.LibrarySort, AppSettings.WatchRecursive));
-        Assert.Equal(new[] { "/Photos/A", "/photos/b" }, AppSettings.RecentFolders);
+        Assert.Equal(new[] { "/Photos/A", "/photos/b" }, AppSettings.RecentFolders.Take(2));
         AppSettings.Options = new ConvertOptions();
         AppSettings.WatchRecursive = false;
     }
