@@ -233,7 +233,7 @@ public sealed class LibraryConvertTests : IDisposable
         string Progress() => app.Host.Ui.Invoke(() => ((IVisualTreeElement)app.Host.Page).GetVisualTreeDescendants()
             .OfType<Label>().First(l => l.AutomationId == "Convert_ProgressText").Text);
         var wait = DateTime.UtcNow.AddSeconds(60);
-        while (!Progress().StartsWith("1 of 5 done") && DateTime.UtcNow < wait) await Task.Delay(5);
+        while (!Regex.IsMatch(Progress(), "^[1-4] of 5 done") && DateTime.UtcNow < wait) await Task.Delay(5);
         Assert.Equal("ok", app.Run("tap Convert_Cancel"));
         await run;
         var s = app.Run("screen");

@@ -22,6 +22,8 @@ public sealed class ServicesTests : IDisposable
     // Back to Free with the watcher off, as the program starts.
     public void Dispose()
     {
+        ProManager.Store = _host.Store;
+        ProManager.LicenseServer = new LicenseServerStandIn();
         AppSettings.WatchOn = false;
         SetPro(false);
         Sync();
@@ -71,6 +73,7 @@ public sealed class ServicesTests : IDisposable
         Assert.Equal(new[] { "/Photos/A", "/photos/b" }, AppSettings.RecentFolders.Take(2));
         AppSettings.Options = new ConvertOptions();
         AppSettings.WatchRecursive = false;
+        AppSettings.UiLanguage = "";
     }
 
     [Fact]

@@ -1,5 +1,7 @@
 using System.Diagnostics;
+using System.Reflection;
 using ImageMagick;
+using Microsoft.Maui.Storage;
 using Photoport.Headless;
 using Photoport.Services;
 
@@ -95,7 +97,8 @@ public sealed class SettingsProTests
         Assert.Equal("off", app.Run("toggle Opt_Watch"));
         Assert.Contains("#Pro_Reason \"Watch folders are part of Pro.\"", app.Run("screen"));
         app.Run("tap Pro_Yearly");
-        Assert.Contains("#Pro_Status \"The Store is not available here", app.Run("screen"));
+        var refusal = app.Host.Store.PurchaseAsync(ProYearlyAddOn.StoreId).GetAwaiter().GetResult().message;
+        Assert.Contains($"#Pro_Status \"{refusal}\"", app.Run("screen"));
         app.Run("type Pro_Key ABCD-EFGH-1234");
         app.Run("tap Pro_Activate");
         Assert.Contains("#Pro_Status \"This key isn't valid.\"", app.Run("screen"));
@@ -144,13 +147,24 @@ public sealed class SettingsProTests
     {
         var a = app.Folder("recentA"); var b = app.Folder("recentB");
         Photo(Path.Combine(a, "a.png")); Photo(Path.Combine(b, "b.png"));
-        app.Run("tap Nav_Library");
-        foreach (var d in new[] { a, b }) { app.Answers.Enqueue(d); app.Run("tap Lib_OpenFolder"); }
-        app.Answers.Enqueue("2");       // most recent first: b, a
-        app.Run("tap Lib_Recent");
-        var screen = app.Run("screen");
-        Assert.Contains($"\"{a}\"", screen);
-        Assert.Contains("a.png", screen);
+        // The settings file as found, put back after (the recent list has no way to shorten it).
+        var file = Path.Combine(FileSystem.AppDataDirectory, "settings.json");
+        var saved = File.Exists(file) ? File.ReadAllText(file) : null;
+        try
+        {
+            app.Run("tap Nav_Library");
+            foreach (var d in new[] { a, b }) { app.Answers.Enqueue(d); app.Run("tap Lib_OpenFolder"); }
+            app.Answers.Enqueue("2");       // most recent first: b, a
+            app.Run("tap Lib_Recent");
+            var screen = app.Run("screen");
+            Assert.Contains($"\"{a}\"", screen);
+            Assert.Contains("a.png", screen);
+        }
+        finally
+        {
+            if (saved is null) File.Delete(file); else File.WriteAllText(file, saved);
+            typeof(AppSettings).GetField("_data", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
+        }
     }
 
     // Drops the files into an emptied queue and converts them.
