@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Photoport.Headless;
 
 // The app tests share one program and the idle wait reads the process's CPU use, so tests run one at a time.
@@ -32,6 +33,31 @@ public sealed class AppFixture : IDisposable
 
     /// <summary>A new empty folder under the test root.</summary>
     public string Folder(string name) => Directory.CreateDirectory(Path.Combine(Root, name)).FullName;
+
+    // A second program, started as the README starts it, in a scratch working folder with a data
+    // folder of its own; flag is the screenshot flag file's text, files are handed over at launch.
+    public static string StartProgram(string commands, string? flag = null, params string[] files)
+    {
+        var dir = Directory.CreateTempSubdirectory("photoport-fresh-").FullName;
+        try
+        {
+            if (flag != null) File.WriteAllText(Path.Combine(dir, @"C:\caps\shotmode.flag"), flag);
+            var psi = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+            {
+                WorkingDirectory = dir, RedirectStandardInput = true, RedirectStandardOutput = true,
+                Environment = { ["XDG_DATA_HOME"] = dir },
+            };
+            psi.ArgumentList.Add(typeof(HeadlessHost).Assembly.Location);
+            foreach (var f in files) psi.ArgumentList.Add(f);
+            using var p = Process.Start(psi)!;
+            p.StandardInput.Write(commands.Replace('|', '\n') + "\nquit\n");
+            p.StandardInput.Close();
+            var output = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            return output;
+        }
+        finally { Directory.Delete(dir, true); }
+    }
 
     public void Dispose()
     {

@@ -202,34 +202,10 @@ public sealed class SettingsProTests
         finally { AppSettings.ReviewAsked = asked; }
     }
 
-    // A second program, started as the README starts it, in a scratch working folder with a data
-    // folder of its own; flag is the screenshot flag file's text.
-    static string Fresh(string commands, string? flag = null)
-    {
-        var dir = Directory.CreateTempSubdirectory("photoport-fresh-").FullName;
-        try
-        {
-            if (flag != null) File.WriteAllText(Path.Combine(dir, @"C:\caps\shotmode.flag"), flag);
-            var psi = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
-            {
-                WorkingDirectory = dir, RedirectStandardInput = true, RedirectStandardOutput = true,
-                Environment = { ["XDG_DATA_HOME"] = dir },
-            };
-            psi.ArgumentList.Add(typeof(HeadlessHost).Assembly.Location);
-            using var p = Process.Start(psi)!;
-            p.StandardInput.Write(commands.Replace('|', '\n') + "\nquit\n");
-            p.StandardInput.Close();
-            var output = p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
-            return output;
-        }
-        finally { Directory.Delete(dir, true); }
-    }
-
     [Fact]
     public void A_fresh_start_has_no_recent_folders_and_samples_open_with_a_heic()
     {
-        var output = Fresh("tap Lib_Recent|screen|tap Lib_EmptySample|screen");
+        var output = AppFixture.StartProgram("tap Lib_Recent|screen|tap Lib_EmptySample|screen");
         Assert.Contains("#Toast \"No recent folders yet\"", output);
         Assert.Contains("[#Harbor.heic Harbor.heic]", output);
         Assert.Matches("#Lib_Status \"4 photos", output);
@@ -241,7 +217,7 @@ public sealed class SettingsProTests
     [InlineData("en pro", "#Pro_Title", @"#Lib_Status ""4 photos · \d+\.\d KB""")]
     public void Screenshot_mode_starts_in_its_culture_on_its_page_with_the_samples(string flag, string page, string culture)
     {
-        var output = Fresh("screen", flag);
+        var output = AppFixture.StartProgram("screen", flag);
         Assert.Contains(page, output);
         Assert.Matches(culture, output);
     }

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using ImageMagick;
@@ -174,15 +173,7 @@ public sealed class ViewerTests : IDisposable
     public void LaunchFilesOpenTheViewer(string files, string shown)
     {
         var dir = Photos("launch" + files.Length);
-        var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
-        psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Headless.dll"));
-        foreach (var f in files.Split(' ')) psi.ArgumentList.Add(Path.Combine(dir, f));
-        psi.Environment["XDG_DATA_HOME"] = app.Folder("launch-data" + files.Length);
-        using var p = Process.Start(psi)!;
-        p.StandardInput.Write("screen\nquit\n");
-        p.StandardInput.Close();
-        var output = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
+        var output = AppFixture.StartProgram("screen", null, files.Split(' ').Select(f => Path.Combine(dir, f)).ToArray());
         Assert.Contains(shown, output);
     }
 }
