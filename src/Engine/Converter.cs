@@ -25,10 +25,12 @@ public static class Converter
                 // under the new root - the root itself must never change shape.
                 if (o.KeepStructure && !string.IsNullOrEmpty(sourceRoot))
                 {
-                    string root = Path.GetFullPath(sourceRoot);
+                    // Both end in a separator, so a sibling folder that merely begins with the
+                    // root's name is not taken for one inside it.
+                    string root = Path.GetFullPath(sourceRoot + Path.DirectorySeparatorChar);
                     // A source outside the root has no tail to recreate and lands directly in the
                     // custom folder.
-                    if (dir.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+                    if ((dir + Path.DirectorySeparatorChar).StartsWith(root, StringComparison.OrdinalIgnoreCase))
                     {
                         string rel = Path.GetRelativePath(root, dir);
                         // A source sitting in the root itself yields ".", and then the custom
@@ -394,9 +396,18 @@ public static class Converter
     {
         // The temp sits in the same folder, which keeps the move a rename on one volume.
         string temp = target + TempSuffix;
-        File.WriteAllBytes(temp, data);
-        // overwrite:true also kills the 0-byte placeholder Convert reserved
-        File.Move(temp, target, overwrite: true);
+        try
+        {
+            File.WriteAllBytes(temp, data);
+            // overwrite:true also kills the 0-byte placeholder Convert reserved
+            File.Move(temp, target, overwrite: true);
+        }
+        catch
+        {
+            // A half-written temp is not left beside the target.
+            try { File.Delete(temp); } catch { }
+            throw;
+        }
     }
 
     // Creation and last-write time follow the source; failures are ignored.

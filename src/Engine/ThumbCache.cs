@@ -39,7 +39,11 @@ public sealed class ThumbCache
         if (File.Exists(file)) return Task.FromResult<string?>(file);
         // The in-flight map is keyed by the target file, so concurrent callers share one task; the
         // first caller's token governs it.
-        return _inflight.GetOrAdd(file, _ => MakeAsync(path, file, ct));
+        var task = _inflight.GetOrAdd(file, _ => MakeAsync(path, file, ct));
+        // A task that finished before it was stored (an already-cancelled token) ran its cleanup
+        // too early, so it is taken out here, and only if it is still the one stored.
+        if (task.IsCompleted) _inflight.TryRemove(KeyValuePair.Create(file, task));
+        return task;
     }
 
     private async Task<string?> MakeAsync(string path, string file, CancellationToken ct)

@@ -539,7 +539,7 @@ namespace Photoport.Pages
             var path = _thumbs.Peek(f.Path, f.Bytes, f.Modified) ?? await _thumbs.GetAsync(f.Path, f.Bytes, f.Modified, ct);
             // A failed load clears the flag so a later scroll can retry. A cancelled load keeps it
             // set, because a new list with fresh items replaces this one anyway.
-            if (path == null) { item.ThumbRequested = !ct.IsCancellationRequested; return; }
+            if (path == null) { item.ThumbRequested = ct.IsCancellationRequested; return; }
             // Thumb is bound to the UI, so it is set on the main thread.
             MainThread.BeginInvokeOnMainThread(() => item.Thumb = ImageSource.FromFile(path));
         }

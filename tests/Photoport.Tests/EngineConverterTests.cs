@@ -165,6 +165,7 @@ public sealed class EngineConverterTests : IDisposable
     [InlineData("root/sub/deep", true, "out/sub/deep")]
     [InlineData("root", true, "out")]
     [InlineData("elsewhere", true, "out")]
+    [InlineData("rootling/sub", true, "out")]                // a sibling whose name begins with the root's
     [InlineData("root/sub", false, "out")]
     public void A_custom_folder_recreates_the_structure_below_the_root(string srcDir, bool keep, string expected)
     {

@@ -81,6 +81,16 @@ public sealed class EngineFilesTests : IDisposable
     }
 
     [Fact]
+    public async Task A_thumbnail_asked_with_a_cancelled_token_is_made_when_asked_again()
+    {
+        string src = Kit.Image(Path.Combine(_dir, "a.jpg"));
+        var cache = new ThumbCache(Path.Combine(_dir, "cache"));
+        var f = new FileInfo(src);
+        Assert.Null(await cache.GetAsync(src, f.Length, f.LastWriteTime, new CancellationToken(true)));
+        Assert.NotNull(await cache.GetAsync(src, f.Length, f.LastWriteTime, CancellationToken.None));
+    }
+
+    [Fact]
     public void A_heic_photo_converts_and_thumbnails()
     {
         string src = Path.Combine(_dir, "small.heic");
