@@ -71,7 +71,7 @@ public partial class MainPage : ContentPage, IHost
             HeightRequest = 34,
             StrokeThickness = 0,
             StrokeShape = new RoundRectangle { CornerRadius = 10 },
-            Content = Ui.Glyph("\uE8B9", 16, Theme.OnAccent),
+            Content = Ui.Glyph(Glyphs.Photo, 16, Theme.OnAccent),
             VerticalOptions = LayoutOptions.Center,
         };
         logo.SetDynamicResource(BackgroundColorProperty, "AccentColor");
@@ -106,11 +106,11 @@ public partial class MainPage : ContentPage, IHost
             Spacing = 4,
             Padding = new Thickness(10, 0),
         };
-        AddNav(navStack, Section.Library, "Nav_Library", "\uE91B", L.T("NAV_LIBRARY"));
-        AddNav(navStack, Section.Convert, "Nav_Convert", "\uE8AB", L.T("NAV_CONVERT"));
-        AddNav(navStack, Section.Settings, "Nav_Settings", "\uE713", L.T("NAV_SETTINGS"));
+        AddNav(navStack, Section.Library, "Nav_Library", Glyphs.Pictures, L.T("NAV_LIBRARY"));
+        AddNav(navStack, Section.Convert, "Nav_Convert", Glyphs.Convert, L.T("NAV_CONVERT"));
+        AddNav(navStack, Section.Settings, "Nav_Settings", Glyphs.Settings, L.T("NAV_SETTINGS"));
 
-        _navPro = new RailItem("Nav_Pro", "\uE734", ProLabel(),
+        _navPro = new RailItem("Nav_Pro", Glyphs.Star, ProLabel(),
             () => ShowPro(new ProRequest("")));
 
         var bottomStack = new VerticalStackLayout
@@ -221,7 +221,7 @@ public partial class MainPage : ContentPage, IHost
                     HorizontalOptions = LayoutOptions.Center,
                     Children =
                     {
-                        Ui.Glyph("\uE898", 54, Theme.Accent),
+                        Ui.Glyph(Glyphs.Upload, 54, Theme.Accent),
                         dropText,
                     },
                 },

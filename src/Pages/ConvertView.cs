@@ -42,19 +42,19 @@ public sealed class ConvertView : ContentView
         titles.Add(title);
         titles.Add(_count);
 
-        _addFiles = Ui.Secondary("Convert_AddFiles", L.T("ADD_PHOTOS"), "\uE710", height: 36);
+        _addFiles = Ui.Secondary("Convert_AddFiles", L.T("ADD_PHOTOS"), Glyphs.Add, height: 36);
         _addFiles.Clicked += async (_, _) =>
         {
             var files = await PlatformBridge.Current.PickPhotosAsync();
             if (files.Count > 0) await AddPathsAsync(files);
         };
-        _addFolder = Ui.Secondary("Convert_AddFolder", L.T("ADD_FOLDER"), "\uE838", height: 36);
+        _addFolder = Ui.Secondary("Convert_AddFolder", L.T("ADD_FOLDER"), Glyphs.FolderOpen, height: 36);
         _addFolder.Clicked += async (_, _) =>
         {
             var f = await PlatformBridge.Current.PickFolderAsync();
             if (!string.IsNullOrEmpty(f)) await AddPathsAsync([f]);
         };
-        _clearAll = Ui.Icon("Convert_Clear", "\uE894", L.T("CLEAR_LIST"), size: 38, glyphSize: 15);
+        _clearAll = Ui.Icon("Convert_Clear", Glyphs.Clear, L.T("CLEAR_LIST"), size: 38, glyphSize: 15);
         _clearAll.Clicked += (_, _) =>
         {
             if (_running || _queue.Count == 0) return;
@@ -89,18 +89,18 @@ public sealed class ConvertView : ContentView
         _list.Scrolled += (_, e) => RequestThumbs(e.FirstVisibleItemIndex, e.LastVisibleItemIndex);
 
         // Boş sıra
-        var emptyIcon = Ui.Glyph("\uE898", 46, Theme.TextFaint);
+        var emptyIcon = Ui.Glyph(Glyphs.Upload, 46, Theme.TextFaint);
         var emptyTitle = Ui.Text(L.T("QUEUE_EMPTY_TITLE"), 20, Theme.Text, FontAttributes.Bold);
         emptyTitle.HorizontalTextAlignment = TextAlignment.Center;
         var emptyText = Ui.Text(L.T("QUEUE_EMPTY_TEXT"), 14, Theme.TextDim);
         emptyText.HorizontalTextAlignment = TextAlignment.Center;
-        var emptyAdd = Ui.Primary("Convert_EmptyAdd", L.T("ADD_PHOTOS"), "\uE710", 42);
+        var emptyAdd = Ui.Primary("Convert_EmptyAdd", L.T("ADD_PHOTOS"), Glyphs.Add, 42);
         emptyAdd.Clicked += async (_, _) =>
         {
             var f = await PlatformBridge.Current.PickPhotosAsync();
             if (f.Count > 0) await AddPathsAsync(f);
         };
-        var emptyFolder = Ui.Secondary("Convert_EmptyFolder", L.T("ADD_FOLDER"), "\uE838", 42);
+        var emptyFolder = Ui.Secondary("Convert_EmptyFolder", L.T("ADD_FOLDER"), Glyphs.FolderOpen, 42);
         emptyFolder.Clicked += async (_, _) =>
         {
             var f = await PlatformBridge.Current.PickFolderAsync();
@@ -149,9 +149,9 @@ public sealed class ConvertView : ContentView
         _progress.SetDynamicResource(ProgressBar.ProgressColorProperty, "AccentColor");
         _progressText = Ui.Caption("");
         _progressText.AutomationId = "Convert_ProgressText";
-        _start = Ui.Primary("Convert_Start", L.T("START_CONVERT"), "\uE768", 44);
+        _start = Ui.Primary("Convert_Start", L.T("START_CONVERT"), Glyphs.Play, 44);
         _start.Clicked += async (_, _) => await StartAsync();
-        _cancel = Ui.Secondary("Convert_Cancel", L.T("CANCEL"), "\uE71A", 44);
+        _cancel = Ui.Secondary("Convert_Cancel", L.T("CANCEL"), Glyphs.Stop, 44);
         _cancel.IsVisible = false;
         _cancel.Clicked += (_, _) => _runCts?.Cancel();
         var runRow = new HorizontalStackLayout { Spacing = 8, VerticalOptions = LayoutOptions.Center };
@@ -171,7 +171,7 @@ public sealed class ConvertView : ContentView
         // Sonuç kartı
         _resultText = Ui.Text("", 14, Theme.Text);
         _resultText.AutomationId = "Convert_Result";
-        _openResult = Ui.Secondary("Convert_OpenFolder", L.T("OPEN_FOLDER"), "\uE838", height: 34);
+        _openResult = Ui.Secondary("Convert_OpenFolder", L.T("OPEN_FOLDER"), Glyphs.FolderOpen, height: 34);
         _openResult.Clicked += (_, _) => { if (_lastOutputFolder != null) PlatformBridge.Current.ShowInExplorer(_lastOutputFolder); };
         _clearDone = Ui.Subtle("Convert_ClearDone", L.T("CLEAR_FINISHED"), height: 34);
         _clearDone.Clicked += (_, _) =>
@@ -265,7 +265,7 @@ public sealed class ConvertView : ContentView
         spinner.SetDynamicResource(ActivityIndicator.ColorProperty, "AccentColor");
         spinner.SetBinding(IsVisibleProperty, "IsWorking");
 
-        var remove = Ui.Icon("Queue_Remove", "\uE711", L.T("REMOVE"), size: 30, glyphSize: 11, filled: false);
+        var remove = Ui.Icon("Queue_Remove", Glyphs.Close, L.T("REMOVE"), size: 30, glyphSize: 11, filled: false);
         remove.SetBinding(IsVisibleProperty, "CanRemove");
         remove.Clicked += (s, _) =>
         {
@@ -807,7 +807,7 @@ public sealed class ConvertView : ContentView
             var path = Ui.Text(_o.CustomFolder, 13, Theme.Text);
             path.LineBreakMode = LineBreakMode.MiddleTruncation;
             path.MaxLines = 2;
-            var change = Ui.Subtle("Opt_ChangeFolder", L.T("CHANGE"), "\uE838", 32);
+            var change = Ui.Subtle("Opt_ChangeFolder", L.T("CHANGE"), Glyphs.FolderOpen, 32);
             change.HorizontalOptions = LayoutOptions.Start;
             change.Clicked += async (_, _) =>
             {
@@ -922,7 +922,7 @@ public sealed class ConvertView : ContentView
         var folder = Ui.Text(string.IsNullOrEmpty(AppSettings.WatchFolder) ? L.T("WATCH_NO_FOLDER") : AppSettings.WatchFolder, 13, Theme.Text);
         folder.LineBreakMode = LineBreakMode.MiddleTruncation;
         folder.MaxLines = 2;
-        var pick = Ui.Subtle("Opt_WatchFolder", L.T("CHOOSE_FOLDER"), "\uE838", 32);
+        var pick = Ui.Subtle("Opt_WatchFolder", L.T("CHOOSE_FOLDER"), Glyphs.FolderOpen, 32);
         pick.HorizontalOptions = LayoutOptions.Start;
         var status = Ui.Caption(WatchStatus());
 

@@ -64,17 +64,17 @@ namespace Photoport.Pages
             titles.Add(_title);
             titles.Add(_folderLabel);
 
-            var openFolder = Ui.Primary("Lib_OpenFolder", L.T("OPEN_FOLDER"), "\uE838", 40);
+            var openFolder = Ui.Primary("Lib_OpenFolder", L.T("OPEN_FOLDER"), Glyphs.FolderOpen, 40);
             openFolder.Clicked += async (_, _) => await PickFolderAsync();
-            var openFiles = Ui.Secondary("Lib_OpenFiles", L.T("OPEN_FILES"), "\uE8B9", 40);
+            var openFiles = Ui.Secondary("Lib_OpenFiles", L.T("OPEN_FILES"), Glyphs.Photo, 40);
             openFiles.Clicked += async (_, _) =>
             {
                 var files = await PlatformBridge.Current.PickPhotosAsync();
                 if (files.Count > 0) ShowFiles(files);
             };
-            _recentButton = Ui.Icon("Lib_Recent", "\uE8F1", L.T("RECENT_FOLDERS"));
+            _recentButton = Ui.Icon("Lib_Recent", Glyphs.Library, L.T("RECENT_FOLDERS"));
             _recentButton.Clicked += async (_, _) => await ChooseRecentAsync();
-            var refresh = Ui.Icon("Lib_Refresh", "\uE72C", L.T("REFRESH"));
+            var refresh = Ui.Icon("Lib_Refresh", Glyphs.Refresh, L.T("REFRESH"));
             refresh.Clicked += (_, _) => Reload();
 
             var buttons = new HorizontalStackLayout { Spacing = 8, VerticalOptions = LayoutOptions.Center };
@@ -119,7 +119,7 @@ namespace Photoport.Pages
                 Ui.SetChip(_subfolders, AppSettings.LibraryRecursive);
                 Reload();
             };
-            _selectToggle = Ui.Secondary("Lib_Select", L.T("SELECT"), "\uE8B3", 34);
+            _selectToggle = Ui.Secondary("Lib_Select", L.T("SELECT"), Glyphs.SelectAll, 34);
             _selectToggle.Clicked += (_, _) => SetSelectMode(!_selectMode);
             var rightControls = new HorizontalStackLayout { Spacing = 8, VerticalOptions = LayoutOptions.Start };
             rightControls.Add(_subfolders); rightControls.Add(_sort); rightControls.Add(_selectToggle);
@@ -129,7 +129,7 @@ namespace Photoport.Pages
 
             _selectCount = Ui.Text("", 14, Theme.Text, FontAttributes.Bold);
             _selectCount.VerticalTextAlignment = TextAlignment.Center;
-            _convertSelected = Ui.Primary("Lib_ConvertSelected", L.T("CONVERT_SELECTED"), "\uE8AB", 36);
+            _convertSelected = Ui.Primary("Lib_ConvertSelected", L.T("CONVERT_SELECTED"), Glyphs.Convert, 36);
             _convertSelected.Clicked += (_, _) =>
             {
                 // Only the tiles in the current filtered view can be selected, so hidden files are
@@ -175,11 +175,11 @@ namespace Photoport.Pages
             _emptyTitle.HorizontalTextAlignment = TextAlignment.Center;
             _emptyText = Ui.Text(L.T("LIB_EMPTY_TEXT"), 15, Theme.TextDim, FontAttributes.None);
             _emptyText.HorizontalTextAlignment = TextAlignment.Center;
-            var emptyIcon = Ui.Glyph("\uE91B", 54, Theme.TextFaint);
-            var openBtn = Ui.Primary("Lib_EmptyOpen", L.T("OPEN_FOLDER"), "\uE838", 44);
+            var emptyIcon = Ui.Glyph(Glyphs.Pictures, 54, Theme.TextFaint);
+            var openBtn = Ui.Primary("Lib_EmptyOpen", L.T("OPEN_FOLDER"), Glyphs.FolderOpen, 44);
             openBtn.HorizontalOptions = LayoutOptions.Center;
             openBtn.Clicked += async (_, _) => await PickFolderAsync();
-            var sampleBtn = Ui.Subtle("Lib_EmptySample", L.T("TRY_SAMPLES"), "\uE91B", 36);
+            var sampleBtn = Ui.Subtle("Lib_EmptySample", L.T("TRY_SAMPLES"), Glyphs.Pictures, 36);
             sampleBtn.HorizontalOptions = LayoutOptions.Center;
             sampleBtn.Clicked += (_, _) => { var folder = DemoData.PrepareFolder(); if (folder != null) OpenFolder(folder, remember: false); };
             var privacyLine = Ui.Caption(L.T("PRIVACY_LINE"));
@@ -227,7 +227,7 @@ namespace Photoport.Pages
             ((Label)badge.Content).SetBinding(Label.TextProperty, nameof(PhotoItem.Badge));
             badge.Margin = new Thickness(8);
 
-            var check = Ui.Glyph("\uE739", 18, Theme.Text);
+            var check = Ui.Glyph(Glyphs.Checkbox, 18, Theme.Text);
             check.HorizontalOptions = LayoutOptions.End;
             check.VerticalOptions = LayoutOptions.Start;
             check.Margin = new Thickness(8);
@@ -496,7 +496,7 @@ namespace Photoport.Pages
             var totalBytes = _items.Sum(i => i.File.Bytes);
             _status.Text = _items.Count == 0 ? "" :
                 L.P("N_PHOTOS", _items.Count) + " · " + Fmt.Bytes(totalBytes) +
-                (_all.Count >= 20000 ? " · " + L.F("SCAN_LIMIT", 20000.ToString("N0", L.Culture)) : "");
+                (_all.Count >= FolderScanner.MaxFiles ? " · " + L.F("SCAN_LIMIT", FolderScanner.MaxFiles.ToString("N0", L.Culture)) : "");
 
             // Cancelling first stops thumbnail work for the previous list before loads for the new
             // one start.

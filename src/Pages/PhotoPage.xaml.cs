@@ -60,7 +60,7 @@ public sealed class PhotoItem : INotifyPropertyChanged
         get => _selectMode;
         set { if (_selectMode == value) return; _selectMode = value; On(); }
     }
-    public string CheckGlyph => _selected ? "\uE73A" : "\uE739";   // CheckboxComposite : Checkbox
+    public string CheckGlyph => _selected ? Glyphs.CheckboxOn : Glyphs.Checkbox;
 
     public event PropertyChangedEventHandler? PropertyChanged;
     /// <summary>

@@ -31,7 +31,7 @@ public sealed class ProSheet : OverlayBase
             WidthRequest = 50, HeightRequest = 50, StrokeThickness = 0,
             StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle { CornerRadius = 25 },
             HorizontalOptions = LayoutOptions.Start,
-            Content = Ui.Glyph("\uE735", 21, Theme.OnAccent),
+            Content = Ui.Glyph(Glyphs.StarFill, 21, Theme.OnAccent),
         };
         icon.SetDynamicResource(BackgroundColorProperty, "AccentColor");
 
@@ -43,7 +43,7 @@ public sealed class ProSheet : OverlayBase
         foreach (var key in new[] { "PRO_F1", "PRO_F2", "PRO_F3", "PRO_F4", "PRO_F5", "PRO_F6" })
         {
             var row = new Grid { ColumnDefinitions = { new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Star) }, ColumnSpacing = 12 };
-            var bullet = Ui.Glyph("\uE8FB", 13, Theme.Accent);
+            var bullet = Ui.Glyph(Glyphs.Check, 13, Theme.Accent);
             bullet.VerticalOptions = LayoutOptions.Start;
             bullet.Margin = new Thickness(0, 3, 0, 0);
             row.Add(bullet, 0, 0);
@@ -51,7 +51,7 @@ public sealed class ProSheet : OverlayBase
             benefits.Add(row);
         }
 
-        _yearly = Ui.Primary("Pro_Yearly", L.T("PRO_YEARLY"), "\uE734", height: 48);
+        _yearly = Ui.Primary("Pro_Yearly", L.T("PRO_YEARLY"), Glyphs.Star, height: 48);
         _yearly.HorizontalOptions = LayoutOptions.Fill;
         _yearly.Clicked += async (_, _) => await BuyAsync(true);
         _yearlyPrice = Ui.Caption(""); _yearlyPrice.HorizontalTextAlignment = TextAlignment.Center;
@@ -70,7 +70,7 @@ public sealed class ProSheet : OverlayBase
         // The callback is copied before Close() so the sheet is already hidden when the
         // alternative runs, even if that callback opens another overlay.
         _alternative.Clicked += (_, _) => { var a = _req.Alternative; Close(); a?.Invoke(); };
-        _restore = Ui.Subtle("Pro_Restore", L.T("RESTORE_PURCHASE"), "\uE72C");
+        _restore = Ui.Subtle("Pro_Restore", L.T("RESTORE_PURCHASE"), Glyphs.Refresh);
         _restore.Clicked += async (_, _) => await RestoreAsync();
         _close = Ui.Subtle("Pro_Close", L.T("NOT_NOW"));
         _close.Clicked += (_, _) => Close();

@@ -56,11 +56,11 @@ public sealed class SettingsView : ContentView
         // Only free users get the upgrade button; restore and manage are always shown.
         if (!ProManager.IsPro)
         {
-            var get = Ui.Primary("Settings_GetPro", L.T("GET_PRO"), "\uE734", 38);
+            var get = Ui.Primary("Settings_GetPro", L.T("GET_PRO"), Glyphs.Star, 38);
             get.Clicked += (_, _) => _host.ShowPro(new ProRequest(""));
             get.Margin = new Thickness(0, 0, 8, 8); proActions.Add(get);
         }
-        var restore = Ui.Secondary("Settings_Restore", L.T("RESTORE_PURCHASE"), "\uE72C", 38);
+        var restore = Ui.Secondary("Settings_Restore", L.T("RESTORE_PURCHASE"), Glyphs.Refresh, 38);
         restore.Margin = new Thickness(0, 0, 8, 8);
         restore.Clicked += async (_, _) =>
         {
@@ -68,7 +68,7 @@ public sealed class SettingsView : ContentView
             _host.Toast(ok ? L.T("PRO_RESTORED") : L.T("PRO_NOT_FOUND"));
         };
         proActions.Add(restore);
-        var manage = Ui.Subtle("Settings_Manage", L.T("MANAGE_SUBSCRIPTION"), "\uE71B", 38);
+        var manage = Ui.Subtle("Settings_Manage", L.T("MANAGE_SUBSCRIPTION"), Glyphs.Link, 38);
         manage.Margin = new Thickness(0, 0, 8, 8);
         manage.Clicked += (_, _) => PlatformBridge.Current.OpenUri("https://account.microsoft.com/services");
         proActions.Add(manage);
@@ -122,7 +122,7 @@ public sealed class SettingsView : ContentView
         var defApp = new VerticalStackLayout { Spacing = 10 };
         defApp.Add(Ui.SectionTitle(L.T("DEFAULT_APP")));
         defApp.Add(Ui.Caption(L.T("DEFAULT_APP_SUB")));
-        var open = Ui.Secondary("Settings_DefaultApp", L.T("DEFAULT_APP_OPEN"), "\uE713", 38);
+        var open = Ui.Secondary("Settings_DefaultApp", L.T("DEFAULT_APP_OPEN"), Glyphs.Settings, 38);
         open.HorizontalOptions = LayoutOptions.Start;
         open.Clicked += (_, _) => PlatformBridge.Current.OpenUri("ms-settings:defaultapps");
         defApp.Add(open);
@@ -133,7 +133,7 @@ public sealed class SettingsView : ContentView
         cache.Add(Ui.SectionTitle(L.T("THUMB_CACHE")));
         var size = Ui.Caption(L.T("CALCULATING"));
         cache.Add(size);
-        var clear = Ui.Secondary("Settings_ClearCache", L.T("CLEAR_CACHE"), "\uE74D", 38);
+        var clear = Ui.Secondary("Settings_ClearCache", L.T("CLEAR_CACHE"), Glyphs.Delete, 38);
         clear.HorizontalOptions = LayoutOptions.Start;
         clear.Clicked += async (_, _) =>
         {
@@ -158,7 +158,7 @@ public sealed class SettingsView : ContentView
         var about = new VerticalStackLayout { Spacing = 10 };
         about.Add(Ui.SectionTitle(L.T("ABOUT")));
         about.Add(Ui.Text(L.T("PRIVACY_TEXT"), 14, Theme.Text));
-        var policy = Ui.Subtle("Settings_Privacy", L.T("PRIVACY_POLICY"), "\uEA18", 34);
+        var policy = Ui.Subtle("Settings_Privacy", L.T("PRIVACY_POLICY"), Glyphs.Shield, 34);
         policy.HorizontalOptions = LayoutOptions.Start;
         policy.Clicked += (_, _) => PlatformBridge.Current.OpenUri("https://vendor.example/legal/privacy.html#app-heicimageconverterviewer");
         about.Add(policy);
