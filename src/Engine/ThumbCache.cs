@@ -24,7 +24,7 @@ public sealed class ThumbCache
         try { Directory.CreateDirectory(_dir); } catch { }
     }
 
-    /// The cached path if it exists, else null — synchronous, for EncodedPath's fast path.
+    /// The cached path if it exists, else null — synchronous, for the thumbnail loaders' fast path.
     public string? Peek(string path, long bytes, DateTime modified)
     {
         var file = FileFor(path, bytes, modified);

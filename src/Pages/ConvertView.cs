@@ -621,8 +621,8 @@ public sealed class ConvertView : ContentView
                 BuildOptions();
             },
             isPro: i => !pro && Formats.IsPro(fmts[i])).Item1;
-        var sizeSec = Section(L.T("OPT_FORMAT"), fmt);
-        sizeSec.Add(Ui.Caption(FormatHint(_o.Format)));
+        var formatSec = Section(L.T("OPT_FORMAT"), fmt);
+        formatSec.Add(Ui.Caption(FormatHint(_o.Format)));
         // İki veya daha fazla sayfayı tek bir PDF dosyasında birleştirir.
         if (_o.Format == OutFormat.Pdf)
         {
@@ -632,9 +632,9 @@ public sealed class ConvertView : ContentView
                 L.T("OPT_PDF_COMBINE_SUB"),
                 AppSettings.PdfCombine);
             combineSwitch.Toggled += (_, e) => AppSettings.PdfCombine = e.Value;
-            sizeSec.Add(combineRow);
+            formatSec.Add(combineRow);
         }
-        _optionsStack.Add(Card(sizeSec));
+        _optionsStack.Add(Card(formatSec));
 
         // Kalite
         if (Formats.HasQuality(_o.Format))
@@ -675,7 +675,7 @@ public sealed class ConvertView : ContentView
                 _o.Resize = (ResizeMode)i; Save(); BuildOptions();
             },
             isPro: i => !pro && i != 0).Item1;
-        var sizeSec2 = Section(L.T("OPT_SIZE"), resize);
+        var sizeSec = Section(L.T("OPT_SIZE"), resize);
         switch (_o.Resize)
         {
             case ResizeMode.LongEdge:
@@ -684,8 +684,8 @@ public sealed class ConvertView : ContentView
                     // Entered text is limited to 16–30000 px, and the field shows the value that
                     // was actually stored.
                     e.Unfocused += (_, _) => { _o.LongEdge = Ui.ReadInt(e, _o.LongEdge, 16, 30000); e.Text = _o.LongEdge.ToString(); Save(); };
-                    sizeSec2.Add(box);
-                    sizeSec2.Add(Ui.Caption(L.T("SIZE_LONG_EDGE_SUB")));
+                    sizeSec.Add(box);
+                    sizeSec.Add(Ui.Caption(L.T("SIZE_LONG_EDGE_SUB")));
                     break;
                 }
             case ResizeMode.Percent:
@@ -693,7 +693,7 @@ public sealed class ConvertView : ContentView
                     var (box, e) = Ui.NumberBox("Opt_Percent", _o.Percent, "%");
                     // Percent is limited to 1–400.
                     e.Unfocused += (_, _) => { _o.Percent = Ui.ReadInt(e, _o.Percent, 1, 400); e.Text = _o.Percent.ToString(); Save(); };
-                    sizeSec2.Add(box);
+                    sizeSec.Add(box);
                     break;
                 }
             case ResizeMode.Fit:
@@ -705,8 +705,8 @@ public sealed class ConvertView : ContentView
                     var pair = new HorizontalStackLayout { Spacing = 8 };
                     pair.Add(wBox);
                     pair.Add(hBox);
-                    sizeSec2.Add(pair);
-                    sizeSec2.Add(Ui.Caption(L.T("SIZE_FIT_SUB")));
+                    sizeSec.Add(pair);
+                    sizeSec.Add(Ui.Caption(L.T("SIZE_FIT_SUB")));
                     break;
                 }
         }
@@ -719,7 +719,7 @@ public sealed class ConvertView : ContentView
                 L.T("OPT_TARGET"),
                 L.T("OPT_TARGET_SUB"),
                 _o.TargetKb > 0);
-            sizeSec2.Add(Ui.WithPro(limitRow, !pro));
+            sizeSec.Add(Ui.WithPro(limitRow, !pro));
             limitSwitch.Toggled += (_, e) =>
             {
                 // Turning the switch on without Pro flips it back off. Turning it off needs no
@@ -734,10 +734,10 @@ public sealed class ConvertView : ContentView
                 var (box, e) = Ui.NumberBox("Opt_TargetKb", _o.TargetKb, L.T("UNIT_KB"));
                 // The target is limited to between 5 and 1000000 KB.
                 e.Unfocused += (_, _) => { _o.TargetKb = Ui.ReadInt(e, _o.TargetKb, 5, 1000000); e.Text = _o.TargetKb.ToString(); Save(); };
-                sizeSec2.Add(box);
+                sizeSec.Add(box);
             }
         }
-        _optionsStack.Add(Card(sizeSec2));
+        _optionsStack.Add(Card(sizeSec));
 
         // Profil ve üstveri
         var metaNames = new[] { L.T("META_KEEP"), L.T("META_NO_LOCATION"), L.T("META_NONE") };
