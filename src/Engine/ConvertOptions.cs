@@ -4,7 +4,7 @@ namespace Photoport.Engine;
 public sealed class ConvertOptions
 {
     /// <summary>
-    /// Not used by the shown code; callers apply it to Free batches.
+    /// Callers apply it to Free batches.
     /// </summary>
     public const int FreeBatchLimit = 5;
 
