@@ -34,7 +34,7 @@ public sealed class ConvertView : ContentView
         _thumbs = thumbs;
         BackgroundColor = Theme.Bg;
 
-        // Sol: sıra
+        // Left: the queue
         var title = Ui.PageTitle(L.T("NAV_CONVERT"));
         _count = Ui.Caption("");
         _count.AutomationId = "Convert_Count";
@@ -88,7 +88,7 @@ public sealed class ConvertView : ContentView
         };
         _list.Scrolled += (_, e) => RequestThumbs(e.FirstVisibleItemIndex, e.LastVisibleItemIndex);
 
-        // Boş sıra
+        // Empty queue
         var emptyIcon = Ui.Glyph(Glyphs.Upload, 46, Theme.TextFaint);
         var emptyTitle = Ui.Text(L.T("QUEUE_EMPTY_TITLE"), 20, Theme.Text, FontAttributes.Bold);
         emptyTitle.HorizontalTextAlignment = TextAlignment.Center;
@@ -124,7 +124,7 @@ public sealed class ConvertView : ContentView
         emptyStack.Add(emptyRow);
         emptyStack.Add(formatsHint);
 
-        // Sürükle-bırak görünür kalsın diye ince kesikli çizgi
+        // A thin dashed outline, so the drop target stays visible
         _empty = new Grid
         {
             Children =
@@ -144,7 +144,7 @@ public sealed class ConvertView : ContentView
 
         var queueArea = new Grid { Children = { _list, _empty } };
 
-        // Çalışma
+        // Running
         _progress = new ProgressBar { AutomationId = "Convert_Progress", Progress = 0, IsVisible = false, HeightRequest = 6 };
         _progress.SetDynamicResource(ProgressBar.ProgressColorProperty, "AccentColor");
         _progressText = Ui.Caption("");
@@ -168,7 +168,7 @@ public sealed class ConvertView : ContentView
         progressRow.Add(_progressText, 0, 1);
         progressRow.Add(runRow, 1, 1);
 
-        // Sonuç kartı
+        // Result card
         _resultText = Ui.Text("", 14, Theme.Text);
         _resultText.AutomationId = "Convert_Result";
         _openResult = Ui.Secondary("Convert_OpenFolder", L.T("OPEN_FOLDER"), Glyphs.FolderOpen, height: 34);
@@ -193,7 +193,7 @@ public sealed class ConvertView : ContentView
         _resultCard = Ui.Card(resultGrid, 14, Theme.Surface2, 12);
         _resultCard.IsVisible = false;
 
-        // Sol sütun
+        // Left column
         var left = new Grid
         {
             RowDefinitions =
@@ -211,7 +211,7 @@ public sealed class ConvertView : ContentView
         left.Add(_resultCard, 0, 2);
         left.Add(progressRow, 0, 3);
 
-        // Sağ sütun: ayarlar
+        // Right column: options
         var rightScroll = new ScrollView { Content = _optionsStack, Padding = new Thickness(14, 22, 22, 18) };
         var right = new Grid { BackgroundColor = Theme.Bg, WidthRequest = 380 };
         right.Children.Add(rightScroll);
@@ -237,7 +237,7 @@ public sealed class ConvertView : ContentView
     public int QueueCount => _queue.Count;
     public bool IsRunning => _running;
 
-    // --- Sıra ---
+    // --- Queue ---
 
     private View MakeRow()
     {
@@ -288,7 +288,7 @@ public sealed class ConvertView : ContentView
             StrokeShape = new RoundRectangle { CornerRadius = 10 },
         };
 
-        // Sağ tık: sonucu / klasöre göster
+        // Right click: show the result / show in folder
         var menu = new MenuFlyout();
         var showResult = new MenuFlyoutItem { Text = L.T("SHOW_RESULT") };
         showResult.Clicked += (_, _) =>
@@ -316,7 +316,7 @@ public sealed class ConvertView : ContentView
         return card;
     }
 
-    /// <summary>Ekranda görünen satırların (ve biraz ilerisinin) küçük resmini ister.</summary>
+    /// <summary>Requests thumbnails for the rows on screen (and a little beyond).</summary>
     private void RequestThumbs(int first, int last)
     {
         if (_queue.Count == 0) return;
@@ -355,7 +355,7 @@ public sealed class ConvertView : ContentView
         // This is only changed inside the Task.Run below, which handles input one item at a time,
         // and it is read after the await.
         var unsupported = 0;
-        // Klasör okuma/sıralama diski de, büyük bir liste kilitlemeyi de uğraşmak istemez.
+        // Reading folders and sorting run off the UI thread: neither the disk nor a large list may block it.
         var found = await Task.Run(() =>
         {
             var local = new List<(PhotoFile File, string? Root)>();
@@ -365,7 +365,7 @@ public sealed class ConvertView : ContentView
                 {
                     if (Directory.Exists(p))
                         foreach (var f in FolderScanner.Scan(p, recursive, CancellationToken.None, skip))
-                            local.Add((f, p)); // alt klasörlü çıktıda göreli yol için kök
+                            local.Add((f, p)); // the root, for the relative path of output in subfolders
                     else if (File.Exists(p))
                     {
                         if (!Formats.IsSupported(p)) { unsupported++; continue; }
@@ -373,7 +373,7 @@ public sealed class ConvertView : ContentView
                         local.Add((new PhotoFile(p, fi.Name, fi.Length, fi.LastWriteTime), null));
                     }
                 }
-                catch { /* erişilemeyen yol atlanır */ }
+                catch { /* an inaccessible path is skipped */ }
             }
             return local;
         });
@@ -391,7 +391,7 @@ public sealed class ConvertView : ContentView
             if (known.Add(f.Path)) added.Add(new QueueItem(f.Path, roots[f.Path], f.Bytes, f.Modified) { BatchRunning = _running });
 
         var n = added.Count;
-        // Binlerce satırda tek tek Add, ObservableCollection için yavaş bir yol: tek kez oluştur.
+        // Adding thousands of rows one by one is slow for an ObservableCollection: build it once.
         if (n > 50)
         {
             _queue = new ObservableCollection<QueueItem>(_queue.Concat(added));
@@ -433,10 +433,10 @@ public sealed class ConvertView : ContentView
         else if (!_running) _progressText.Text = "";
     }
 
-    // --- Dönüştürme ---
+    // --- Conversion ---
 
-    /// <param name="optionsOverride">Pro dışı bir ayarla sınırlı başlatma (ör. "ilk 5").
-    /// Kullanıcının seçimi omzunda kalır, bu tek seferlik olur.</param>
+    /// <param name="optionsOverride">A start limited to free settings (e.g. "first 5").
+    /// The user's choice stays as it is; this applies to one run only.</param>
     private async Task StartAsync(bool firstOnly = false, ConvertOptions? optionsOverride = null)
     {
         if (_running) return;
@@ -446,7 +446,7 @@ public sealed class ConvertView : ContentView
         var todo = _queue.Where(q => q.State is ItemState.Waiting or ItemState.Failed).ToList();
         if (todo.Count == 0) return;
 
-        // Pro sınırları.
+        // Pro limits.
         if (!ProManager.IsPro)
         {
             var locked = o.ProFeature();
@@ -532,7 +532,7 @@ public sealed class ConvertView : ContentView
         }
         // Lets any finish callbacks still queued on the main thread run before the batch is closed
         // out and the result card is built.
-        await Task.Delay(50); // son ilerleme geri çağırımı işlenince finish'e çık
+        await Task.Delay(50); // finish once the last progress callback has run
 
         _running = false;
         foreach (var q in _queue)
@@ -540,7 +540,7 @@ public sealed class ConvertView : ContentView
             q.BatchRunning = false;
             // Items still marked Working after the runner returns were stopped part way through,
             // so they go back to Waiting and can be started again.
-            if (q.State == ItemState.Working) q.SetWaiting(); // durdurulduysa
+            if (q.State == ItemState.Working) q.SetWaiting(); // if it was stopped
         }
         _start.IsVisible = true;
         _cancel.IsVisible = false;
@@ -578,7 +578,7 @@ public sealed class ConvertView : ContentView
         _progressText.Text = "";
     }
 
-    // --- Seçenekler ---
+    // --- Options ---
 
     private void Save()
     {
@@ -604,7 +604,7 @@ public sealed class ConvertView : ContentView
         // The whole panel is rebuilt on each call, and handlers on the old controls go with them.
         _optionsStack.Children.Clear();
 
-        // Çıktı
+        // Output
         var fmts = Enum.GetValues<OutFormat>();
         var fmt = Ui.ChipGroup(
             "Opt_Format",
@@ -623,7 +623,7 @@ public sealed class ConvertView : ContentView
             isPro: i => !pro && Formats.IsPro(fmts[i])).Item1;
         var formatSec = Section(L.T("OPT_FORMAT"), fmt);
         formatSec.Add(Ui.Caption(FormatHint(_o.Format)));
-        // İki veya daha fazla sayfayı tek bir PDF dosyasında birleştirir.
+        // Combines two or more pages into a single PDF file.
         if (_o.Format == OutFormat.Pdf)
         {
             var (combineRow, combineSwitch) = Ui.SwitchRow(
@@ -636,7 +636,7 @@ public sealed class ConvertView : ContentView
         }
         _optionsStack.Add(Card(formatSec));
 
-        // Kalite
+        // Quality
         if (Formats.HasQuality(_o.Format))
         {
             var qValue = Ui.Text(_o.Quality.ToString(L.Culture), 14, Theme.Text, FontAttributes.Bold);
@@ -662,7 +662,7 @@ public sealed class ConvertView : ContentView
             _optionsStack.Add(Card(qStack));
         }
 
-        // Boyutlandırma
+        // Resizing
         var resizeNames = new[] { L.T("SIZE_ORIGINAL"), L.T("SIZE_LONG_EDGE"), L.T("SIZE_PERCENT"), L.T("SIZE_FIT") };
         var resize = Ui.ChipGroup(
             "Opt_Size",
@@ -739,7 +739,7 @@ public sealed class ConvertView : ContentView
         }
         _optionsStack.Add(Card(sizeSec));
 
-        // Profil ve üstveri
+        // Profile and metadata
         var metaNames = new[] { L.T("META_KEEP"), L.T("META_NO_LOCATION"), L.T("META_NONE") };
         var meta = Ui.ChipGroup(
             "Opt_Meta",
@@ -767,7 +767,7 @@ public sealed class ConvertView : ContentView
         metaSec.Add(datesRow);
         _optionsStack.Add(Card(metaSec));
 
-        // Kayıt yeri
+        // Save location
         var placeNames = new[] { L.T("PLACE_SUBFOLDER"), L.T("PLACE_SAME"), L.T("PLACE_CUSTOM") };
         var place = Ui.ChipGroup(
             "Opt_Place",
@@ -830,7 +830,7 @@ public sealed class ConvertView : ContentView
         placeSec.Add(recRow);
         _optionsStack.Add(Card(placeSec));
 
-        // Adlandırma
+        // Naming
         var nameSec = Section(L.T("OPT_NAMES"), null);
         var pattern = new Entry { AutomationId = "Opt_Pattern", Text = _o.NamePattern, FontSize = 14, TextColor = Theme.Text, BackgroundColor = Theme.Surface2, IsEnabled = pro };
         SemanticProperties.SetDescription(pattern, L.T("OPT_NAMES"));
@@ -903,7 +903,7 @@ public sealed class ConvertView : ContentView
         nameSec.Add(exist);
         _optionsStack.Add(Card(nameSec));
 
-        // İzleme
+        // Watch folder
         _optionsStack.Add(Card(BuildWatch(pro)));
     }
 

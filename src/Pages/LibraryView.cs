@@ -327,7 +327,7 @@ namespace Photoport.Pages
         {
             // 52 is the root grid's horizontal padding (26 left plus 26 right).
             var width = Width - 52;
-            if (width <= 0) return; // 未布局：不算出错误的列数
+            if (width <= 0) return; // not laid out yet: no wrong column count
             // One 10px spacing is added to the width because n tiles have only n-1 gaps. For
             // example, a width of 1000 gives (1010)/(186) = 5 columns. At least one column is
             // always kept.
@@ -341,7 +341,7 @@ namespace Photoport.Pages
 
         public void LoadInitial()
         {
-            // 截图模式：不管上次开的是什么文件夹，永远先显示示例图库
+            // Screenshot mode: whatever folder was open last, the sample library always shows first
             if (ShotRig.Active)
             {
                 // Falls through to the normal start-up path if the sample folder cannot be

@@ -42,7 +42,7 @@ public sealed class SettingsView : ContentView
         _stack.Children.Clear();
         _stack.Add(Ui.PageTitle(L.T("NAV_SETTINGS")));
 
-        // ── Mehr Funktionen (Pro) ────────────────────────────────────────────
+        // ── More features (Pro) ──────────────────────────────────────────────
         var pro = new VerticalStackLayout { Spacing = 10 };
         var proTitle = new HorizontalStackLayout { Spacing = 10 };
         proTitle.Add(Ui.SectionTitle(L.T("PRO_TITLE")));
