@@ -43,8 +43,7 @@ public abstract class OverlayBase : ContentView
         };
 
         // No tap handlers: an overlay is dismissed only through its own buttons.
-        var root = new Grid { Children = { Card } };
-        Content = root;
+        Content = new Grid { Children = { Card } };
 
         // Re-fits the card whenever the window resizes, so an open overlay keeps its margins.
         SizeChanged += (_, _) => SizeCard();

@@ -48,14 +48,13 @@ public static class Ui
 
     static Button Base(string id, string text, double height)
     {
-        var b = new Button
+        return new Button
         {
             AutomationId = id, Text = text, FontSize = 14,
             HeightRequest = height, MinimumWidthRequest = height,
             CornerRadius = (int)Math.Round(height / 3.2), Padding = new Thickness(16, 0),
             BorderWidth = 0
         };
-        return b;
     }
 
     public static Button Primary(string id, string text, string glyph = null, double height = 40)
